@@ -1,5 +1,6 @@
 using System;
 using System.Security.Principal;
+using CtxGacs.CLI;
 using CtxUtils.CLI;
 
 namespace LibGacsClientService.Net

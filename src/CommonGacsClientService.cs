@@ -1775,17 +1775,17 @@ namespace LibGacsClientService.Net
             throw new NotSupportedException("VerifyCertChainV2 is not supported in Gacs Common lib flow.");
         }
 
-        public (int count, int rc) GetSubPathCount(uint category, string path)
+        public (int returnCode, int count) GetSubPathCount(uint category, string path)
         {
             throw new NotSupportedException("GetSubPathCount is not supported in Gacs Common lib flow.");
         }
 
-        public (int count, string sub_path) GetSubPath(uint category, string path, int index)
+        public (int returnCode, string value) GetSubPath(uint category, string path, int index)
         {
             throw new NotSupportedException("GetSubPath is not supported in Gacs Common lib flow.");
         }
 
-        public (int rc, string setting_val) GetString(
+        public (int returnCode, string value) GetString(
             uint category,
             string path,
             string name,
@@ -1794,12 +1794,12 @@ namespace LibGacsClientService.Net
             throw new NotSupportedException("GetString is not supported in Gacs Common lib flow.");
         }
 
-        public (int rc, bool setting_val) GetFeatureFlag(string name)
+        public (int returnCode, bool value) GetFeatureFlag(string name)
         {
             throw new NotSupportedException("GetFeatureFlag is not supported in Gacs Common lib flow.");
         }
 
-        public (int rc, bool setting_val) GetFeatureFlagWithoutLD(string name)
+        public (int returnCode, bool value) GetFeatureFlagWithoutLD(string name)
         {
             throw new NotSupportedException("GetFeatureFlagWithoutLD is not supported in Gacs Common lib flow.");
         }

@@ -30,8 +30,8 @@ internal sealed class HybridGacsFileMonitor : IDisposable
             {
                 try
                 {
-                    // forceRefresh makes every file event refresh, including deletions.
-                    svc.RefreshDefaultHandle(GacsClientService.RefreshTrigger.HybridFileChange, forceRefresh: true);
+                    // Every file event refreshes, including deletions.
+                    svc.RefreshDefaultHandle(GacsClientService.RefreshTrigger.HybridFileChange, removeCurrentConfiguration: true);
                 }
                 catch (Exception ex)
                 {

@@ -541,7 +541,7 @@ namespace LibGacsClientService.Net
             return Settings.CtxSettings.VerifyCertChainV2(Signature, Data);
         }
 
-        public (int result, int count) GetSubPathCount(uint category, string path)
+        public (int returnCode, int count) GetSubPathCount(uint category, string path)
         {
             int count = 0;
             // count stays 0 unless the native call sets it. Callers should check result before
@@ -550,7 +550,7 @@ namespace LibGacsClientService.Net
             return (result, count);
         }
 
-        public (int result, string subPath) GetSubPath(uint category, string path, int index)
+        public (int returnCode, string value) GetSubPath(uint category, string path, int index)
         {
             string subPath = "";
             // The out argument replaces the empty initial value, so subPath is whatever the native
@@ -559,7 +559,7 @@ namespace LibGacsClientService.Net
             return (result, subPath);
         }
 
-        public (int result, string value) GetString(uint category, string path, string name, Settings.CtxSettingsConst.SettingsFromStorage settingsStorage = Settings.CtxSettingsConst.SettingsFromStorage.SETTINGS_FROM_ALL)
+        public (int returnCode, string value) GetString(uint category, string path, string name, Settings.CtxSettingsConst.SettingsFromStorage settingsStorage = Settings.CtxSettingsConst.SettingsFromStorage.SETTINGS_FROM_ALL)
         {
             string value = "";
             // Storage defaults to SETTINGS_FROM_ALL, the same source the typed string getter uses.
@@ -567,14 +567,14 @@ namespace LibGacsClientService.Net
             return (result, value);
         }
 
-        public (int result, bool enabled) GetFeatureFlag(string name)
+        public (int returnCode, bool value) GetFeatureFlag(string name)
         {
             bool enabled = false;
             int result = Settings.CtxSettings.GetFeatureFlag(name, ref enabled);
             return (result, enabled);
         }
 
-        public (int result, bool enabled) GetFeatureFlagWithoutLD(string name)
+        public (int returnCode, bool value) GetFeatureFlagWithoutLD(string name)
         {
             bool enabled = false;
             int result = Settings.CtxSettings.GetFeatureFlagWithoutLD(name, ref enabled);

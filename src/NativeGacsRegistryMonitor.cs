@@ -60,9 +60,9 @@ namespace LibGacsClientService.Net
                 {
                     try
                     {
-                        // consumePendingIfLive is passed as true on every registry-triggered
+                        // removeCurrentConfiguration is passed as true on every registry-triggered
                         // refresh.
-                        target.RefreshDefaultHandle(GacsClientService.RefreshTrigger.RegistryChange, consumePendingIfLive: true);
+                        target.RefreshDefaultHandle(GacsClientService.RefreshTrigger.RegistryChange, removeCurrentConfiguration: true);
                     }
                     catch (Exception refreshEx)
                     {
