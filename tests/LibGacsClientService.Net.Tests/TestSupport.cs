@@ -103,7 +103,7 @@ namespace LibGacsClientService.Net.Tests
             ServiceDir = Track(Path.Combine(Path.GetTempPath(), "gacs-service-" + Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(ServiceDir);
             Environment.SetEnvironmentVariable("GACS_SERVICE_DIR", ServiceDir);
-            Track(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obrotro", "GacsRpc"));
+            Track(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obrotro"));
         }
 
         protected string StoreUrl => $"https://{Host}/Citrix/Store/";
