@@ -73,7 +73,6 @@ namespace CtxGacs.CLI
     public interface IGacsGetSettingOptionsCLI
     {
         GacsGetSettingDocumentTypeCLI DocumentType { get; }
-        bool ReturnExpiredOnExpiry { get; }
     }
 
     /// <summary>Called after AsyncSyncDocuments has refreshed the documents of a handle it was added for.</summary>
@@ -109,7 +108,6 @@ namespace CtxGacs.CLI
 
     public interface IGacsDiscoveryDocumentResponseCLI
     {
-        string Domain { get; }
         List<IGacsStoreCLI> Stores { get; }
     }
 
@@ -208,18 +206,17 @@ namespace CtxGacs.CLI
 
     public static class GacsGetSettingOptionsFactoryCLI
     {
-        public static IGacsGetSettingOptionsCLI ReturnExpiredOnExpiryOption(GacsGetSettingDocumentTypeCLI documentType) => new Options(documentType, true);
+        /// <summary>Options that ask for the given document type; the stand-in never expires a value.</summary>
+        public static IGacsGetSettingOptionsCLI ReturnExpiredOnExpiryOption(GacsGetSettingDocumentTypeCLI documentType) => new Options(documentType);
 
         private sealed class Options : IGacsGetSettingOptionsCLI
         {
-            public Options(GacsGetSettingDocumentTypeCLI documentType, bool returnExpired)
+            public Options(GacsGetSettingDocumentTypeCLI documentType)
             {
                 DocumentType = documentType;
-                ReturnExpiredOnExpiry = returnExpired;
             }
 
             public GacsGetSettingDocumentTypeCLI DocumentType { get; }
-            public bool ReturnExpiredOnExpiry { get; }
         }
     }
 

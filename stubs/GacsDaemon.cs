@@ -181,7 +181,6 @@ namespace CtxGacs.CLI
 
         private sealed class DiscoveryDocument : IGacsDiscoveryDocumentResponseCLI
         {
-            public string Domain { get; set; }
             public List<IGacsStoreCLI> Stores { get; } = new List<IGacsStoreCLI>();
         }
 
@@ -351,7 +350,7 @@ namespace CtxGacs.CLI
         /// <summary>The stores whose document host is the domain or ends with "." + domain.</summary>
         private static DiscoveryDocument Discover(string domain)
         {
-            var discovery = new DiscoveryDocument { Domain = domain };
+            var discovery = new DiscoveryDocument();
             if (domain == null || !Directory.Exists(ServiceDir()))
                 return discovery;
             foreach (var path in Directory.GetFiles(ServiceDir(), "*.json").OrderBy(p => p, StringComparer.Ordinal))
