@@ -306,18 +306,21 @@ namespace CtxGacs.CLI
                     || registration.Public.Settings.TryGetValue(category, out value));
         }
 
+        /// <summary>The setting's value, the private document's winning over the public one's.</summary>
         private static bool TryGetValue(Registration registration, string category, string key, out JsonElement value)
         {
             value = default;
-            if (key == null)
-                return false;
-            if (registration.PrivateSettings != null && registration.PrivateSettings.TryGetValue(category ?? string.Empty, out var privateCategory)
-                && privateCategory.TryGetProperty("values", out var privateValues) && privateValues.ValueKind == JsonValueKind.Object
-                && privateValues.TryGetProperty(key, out value))
-                return true;
-            return registration.Public.Settings.TryGetValue(category ?? string.Empty, out var publicCategory)
-                && publicCategory.TryGetProperty("values", out var publicValues) && publicValues.ValueKind == JsonValueKind.Object
-                && publicValues.TryGetProperty(key, out value);
+            return key != null
+                && ((registration.PrivateSettings != null && TryGetValue(registration.PrivateSettings, category ?? string.Empty, key, out value))
+                    || TryGetValue(registration.Public.Settings, category ?? string.Empty, key, out value));
+        }
+
+        private static bool TryGetValue(Dictionary<string, JsonElement> settings, string category, string key, out JsonElement value)
+        {
+            value = default;
+            return settings.TryGetValue(category, out var categoryJson)
+                && categoryJson.TryGetProperty("values", out var values) && values.ValueKind == JsonValueKind.Object
+                && values.TryGetProperty(key, out value);
         }
 
         private GacsGetSettingResultCLI<T> GetSetting<T>(IGacsClientHandleCLI handle, string category, string key, IGacsGetSettingOptionsCLI options, Func<JsonElement, (bool ok, T value)> convert)
