@@ -21,12 +21,12 @@ namespace LibGacsClientService.Net.Tests
         [Fact]
         public void TheConfiguredStoreBecomesAConfiguration()
         {
-            AddStore("Store1", "SR-1", "https://store.example.com/Citrix/Store/", configured: true);
+            AddStore("Store1", "SR-1", "https://store.example.com/Store/", configured: true);
 
             var configuration = GacsConfigurationHelper.GetCurrentGacsStoreConfiguration(out var error, Logger);
 
             Assert.Null(error);
-            Assert.Equal("https://store.example.com/Citrix/Store/", configuration.StoreDetails.StoreUrlComponents.GetUrl());
+            Assert.Equal("https://store.example.com/Store/", configuration.StoreDetails.StoreUrlComponents.GetUrl());
             Assert.Null(configuration.StoreDetails.GatewayUrlComponents);
             Assert.Equal(GacsStoreTypeCLI.Explicit, configuration.StoreDetails.StoreType);
             Assert.Equal("cwa-user", configuration.User.UserDisambiguationId);

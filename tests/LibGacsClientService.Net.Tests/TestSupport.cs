@@ -106,7 +106,7 @@ namespace LibGacsClientService.Net.Tests
             Track(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obrotro"));
         }
 
-        protected string StoreUrl => $"https://{Host}/Citrix/Store/";
+        protected string StoreUrl => $"https://{Host}/Store/";
 
         protected string Document(string host, string settings = Settings, string extra = "") =>
             $"{{\"name\":\"Name of {host}\",\"description\":\"About {host}\",\"url\":\"https://{host}/\",\"useForAppConfig\":true{extra},\"settings\":{settings}}}";
