@@ -158,9 +158,9 @@ namespace LibGacsClientService.Net
                 _fileMonitor.Start(
                     () =>
                     {
-                        // Only meaningful when native registry store is absent; otherwise hybrid file
-                        // updates are no-ops because the active config resolver ignores the file.
-                        if (GacsConfigurationHelper.IsNativeGacsStorePresent(_identity, _logger))
+                        // Only meaningful when native registry store is absent or unreadable; otherwise
+                        // hybrid file updates are no-ops because the active config resolver ignores the file.
+                        if (GacsConfigurationHelper.IsNativeGacsStorePresent(_identity, _logger) && ReadNativeConfiguration() != null)
                         {
                             LogHelper.LogInfo(_logger,
                                 "ActiveCWAGacsConfigurationProvider: native registry store present; ignoring hybrid file change (registry has priority).");

@@ -231,7 +231,11 @@ namespace LibGacsClientService.Net
         {
             try
             {
-                string username = WindowsIdentity.GetCurrent().Name;
+                string username;
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    username = identity.Name;
+                }
                 LogHelper.LogInfo(logger, $"Current Windows username: {username}");
                 return username;
             }
@@ -322,6 +326,7 @@ namespace LibGacsClientService.Net
                 LogHelper.LogInfo(logger, $"SwitchUserContext: User changed from '{currentUserContext ?? "(none)"}' to '{newUsername}', recreating RPC Client");
 
                 // Lock order: defaultHandleLock -> rpcClientLock (prevents deadlock with CreateDefaultHandle)
+                IGacsClientHandleCLI oldHandle, newHandle;
                 lock (defaultHandleLock)
                 {
                     lock (rpcClientLock)
@@ -341,7 +346,20 @@ namespace LibGacsClientService.Net
 
                     // Reset defaults when user context changes
                     // Each call to SwitchUserContext (after restart) should create fresh defaults based on new user's registry
+                    oldHandle = defaultHandle;
                     defaultHandle = null;
+                    // A default handle in use is rebuilt at once for the new user, so that its
+                    // observers move to the new client's handle.
+                    if (oldHandle != null)
+                    {
+                        CreateDefaultHandle();
+                    }
+                    newHandle = defaultHandle;
+                }
+
+                if (oldHandle != newHandle && this.notificationDispatcher != null)
+                {
+                    this.notificationDispatcher.Enqueue(oldHandle, newHandle);
                 }
 
                 // Restart monitors with the new user context
@@ -672,9 +690,10 @@ namespace LibGacsClientService.Net
             IGacsClientHandleCLI oldHandle, newHandle;
             lock (defaultHandleLock)
             {
-                // When the registry store is present it outranks the hybrid file. A file change is
-                // then ignored, so the default handle is not swapped for the JSON-based one.
-                if (trigger == GacsClientService.RefreshTrigger.HybridFileChange && this.IsNativeGacsStorePresent())
+                // When the registry store is present and readable it outranks the hybrid file. A file
+                // change is then ignored, so the default handle is not swapped for the JSON-based one.
+                if (trigger == GacsClientService.RefreshTrigger.HybridFileChange && this.IsNativeGacsStorePresent()
+                    && GacsConfigurationHelper.GetCurrentGacsStoreConfiguration(this.cachedUserIdentity, out _, logger) != null)
                 {
                     LogHelper.LogInfo(logger, $"RefreshDefaultHandle: Native registry store present, ignoring hybrid file change.");
                     return;
@@ -1807,12 +1826,16 @@ namespace LibGacsClientService.Net
         #endregion
 
         /// <summary>
-        /// Detects if the current caller is running under the SYSTEM account context.
+        /// Detects if the current process is running under the SYSTEM account context, even while
+        /// the calling thread impersonates a user.
         /// </summary>
         private static bool IsRunningAsSystem()
         {
             try
             {
+                // Impersonating IntPtr.Zero reverts the thread to the process identity until the
+                // context is disposed.
+                using (WindowsIdentity.Impersonate(IntPtr.Zero))
                 using (var currentIdentity = WindowsIdentity.GetCurrent())
                 {
                     return currentIdentity.IsSystem;
@@ -1825,14 +1848,13 @@ namespace LibGacsClientService.Net
         }
 
         /// <summary>
-        /// Caches the calling windows identity only when that  identity is SYSTEM,
+        /// Caches the calling windows identity only when the process runs as SYSTEM,
         /// needed so HKCU and keychain access from a SYSTEM-owned pipe thread can be redirected to the target user.
         /// </summary>
         private void CacheCurrentUserIdentity()
         {
-            // IsRunningAsSystem reads WindowsIdentity.GetCurrent, which returns the thread's
-            // impersonation token when one is set. So this check passes only when the process runs
-            // as SYSTEM and the thread is not impersonating anyone. In any other case nothing is
+            // IsRunningAsSystem checks the process identity, so this check passes when the process
+            // runs as SYSTEM, whether or not the thread impersonates anyone. Otherwise nothing is
             // cached, and the previously cached identity is neither replaced nor disposed.
             if (!IsRunningAsSystem())
             {

@@ -280,7 +280,9 @@ namespace LibGacsClientService.Net
                             break;
                         }
 
-                        // keyRecreated: fall through and reopen the key.
+                        // keyRecreated: the key was deleted, so reconcile to its absence, then fall
+                        // through and reopen the key.
+                        Reconcile(weakService, logger);
                     }
                 }
             }

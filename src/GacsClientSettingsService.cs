@@ -288,9 +288,9 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
             // result are copied out as a bool, an int or new strings before that happens.
             using var doc = JsonDocument.Parse(jsonStr);
             var root = doc.RootElement;
-            // 5002 means the JSON parsed but has no property with this exact attribute name at the
-            // top level.
-            if (!root.TryGetProperty(attribute, out var prop))
+            // 5002 means the JSON parsed but its root is not an object or has no property with
+            // this exact attribute name at the top level.
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
                 return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
             }
@@ -350,7 +350,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         {
             using var doc = JsonDocument.Parse(jsonStr);
             var root = doc.RootElement;
-            if (!root.TryGetProperty(attribute, out var prop))
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
                 return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
             }
@@ -407,7 +407,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         {
             using var doc = JsonDocument.Parse(jsonStr);
             var root = doc.RootElement;
-            if (!root.TryGetProperty(attribute, out var prop))
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
                 return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
             }
@@ -470,7 +470,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         {
             using var doc = JsonDocument.Parse(jsonStr);
             var root = doc.RootElement;
-            if (!root.TryGetProperty(attribute, out var prop))
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
                 return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
             }

@@ -253,8 +253,9 @@ namespace LibGacsClientService.Net
                 // like the bool here, may leave this scope.
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
                 // Property lookup is case-sensitive and searches only the top level of the root
-                // object. Nested paths such as "a.b" are not resolved.
-                if (!jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
+                // object. Nested paths such as "a.b" are not resolved, and a root that is not an
+                // object has no attributes.
+                if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
                     return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // Only JSON true or false are accepted. A string "true" or the number 1 gives
                 // ATTRIBUTE_WRONG_TYPE.
@@ -290,7 +291,7 @@ namespace LibGacsClientService.Net
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
-                if (!jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
+                if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
                     return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // The value must be a JSON number that fits in Int32. For example, 42 succeeds,
                 // while 1.5 or 3000000000 gives ATTRIBUTE_WRONG_TYPE rather than being truncated.
@@ -322,7 +323,7 @@ namespace LibGacsClientService.Net
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
-                if (!jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
+                if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
                     return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // Only a JSON string is accepted. A number such as 5 is not converted to "5".
                 if (prop.ValueKind != System.Text.Json.JsonValueKind.String)
@@ -353,7 +354,7 @@ namespace LibGacsClientService.Net
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
-                if (!jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
+                if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
                     return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
 
                 // GetRawText returns the attribute's JSON text exactly as written, of any kind.

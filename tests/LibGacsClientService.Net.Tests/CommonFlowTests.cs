@@ -99,6 +99,7 @@ namespace LibGacsClientService.Net.Tests
             Assert.Equal((int)CwaGacsCommonErrorCodes.CommonErrorCode.kNotFound, service.GetBoolSetting(handle, "Nope", "Flag", null).Error.Code);
             Assert.Equal(GacsClientServiceError.JsonAttributeNotFound, service.GetIntSettingAttribute(handle, "App", "Doc", "missing", null).Error.Code);
             Assert.Equal(GacsClientServiceError.JsonAttributeTypeMismatch, service.GetBoolSettingAttribute(handle, "App", "Doc", "n", null).Error.Code);
+            Assert.Equal(GacsClientServiceError.JsonAttributeNotFound, service.GetBoolSettingAttribute(handle, "App", "Count", "on", null).Error.Code);
             Assert.Equal("CtxGacs", service.GetStringSettingAttribute(handle, "App", "Missing", "s", null).Error.Domain);
         }
 

@@ -48,6 +48,7 @@ namespace LibGacsClientService.Net.Tests
             Set(Registry.CurrentUser, UserSettings + @"\App", "Doc", "{\"on\":true,\"n\":42,\"s\":\"x\",\"o\":{\"a\":[1]}}");
             Set(Registry.CurrentUser, UserSettings + @"\App", "Bad", "{not json");
             Set(Registry.CurrentUser, UserSettings + @"\App", "Empty", "");
+            Set(Registry.CurrentUser, UserSettings + @"\App", "List", "[1]");
             var service = InitShared();
 
             Assert.True(service.GetBoolSettingAttribute("App", "Doc", "on", null).SettingValue.Value);
@@ -56,6 +57,7 @@ namespace LibGacsClientService.Net.Tests
             Assert.Equal("{\"a\":[1]}", service.GetJsonSettingAttribute("App", "Doc", "o", null).SettingValue.Value);
 
             Assert.Equal((int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND, service.GetBoolSettingAttribute("App", "Doc", "missing", null).Error.Code);
+            Assert.Equal((int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND, service.GetIntSettingAttribute("App", "List", "n", null).Error.Code);
             Assert.Equal((int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE, service.GetIntSettingAttribute("App", "Doc", "s", null).Error.Code);
             Assert.Equal((int)StatusCodesCLI.JSON_PARSE_FAILED, service.GetStringSettingAttribute("App", "Bad", "s", null).Error.Code);
             Assert.Equal((int)StatusCodesCLI.JSON_VALUE_INVALID, service.GetJsonSettingAttribute("App", "Empty", "s", null).Error.Code);
