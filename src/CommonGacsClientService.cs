@@ -1460,7 +1460,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, "AddConfigurationObserver: observer is null");
                 error = GacsClientServiceErrorHelper.MakeError(
-                    GacsClientServiceError.kComponent,
+                    GacsClientServiceError.ErrorDomainService,
                     (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInvalidParameters,
                     "observer is null");
                 return false;
@@ -1477,7 +1477,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, $"AddConfigurationObserver: {e}");
                 error = GacsClientServiceErrorHelper.MakeError(
-                    GacsClientServiceError.kComponent,
+                    GacsClientServiceError.ErrorDomainService,
                     (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInternalError,
                     e.Message);
                 return false;
@@ -1498,7 +1498,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, "RemoveConfigurationObserver: observer is null");
                 error = GacsClientServiceErrorHelper.MakeError(
-                    GacsClientServiceError.kComponent,
+                    GacsClientServiceError.ErrorDomainService,
                     (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInvalidParameters,
                     "observer is null");
                 return false;
@@ -1519,7 +1519,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, $"RemoveConfigurationObserver: {e}");
                 error = GacsClientServiceErrorHelper.MakeError(
-                     GacsClientServiceError.kComponent,
+                     GacsClientServiceError.ErrorDomainService,
                      (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInternalError,
                      e.Message);
                 result = false;
@@ -1534,7 +1534,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, "AddDefaultConfigurationObserver: observer is null");
                 error = GacsClientServiceErrorHelper.MakeError(
-                    GacsClientServiceError.kComponent,
+                    GacsClientServiceError.ErrorDomainService,
                     (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInvalidParameters,
                     "observer is null");
                 return false;
@@ -1575,7 +1575,7 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, "RemoveDefaultConfigurationObserver: observer is null");
                 error = GacsClientServiceErrorHelper.MakeError(
-                    GacsClientServiceError.kComponent,
+                    GacsClientServiceError.ErrorDomainService,
                     (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInvalidParameters,
                     "observer is null");
                 return false;
@@ -1589,7 +1589,7 @@ namespace LibGacsClientService.Net
                 {
                     LogHelper.LogWarning(logger, "RemoveDefaultConfigurationObserver: Observer not found");
                     error = GacsClientServiceErrorHelper.MakeError(
-                        GacsClientServiceError.kComponent,
+                        GacsClientServiceError.ErrorDomainService,
                         (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInvalidParameters,
                         "Observer was not previously registered");
                     return false;
@@ -1611,7 +1611,7 @@ namespace LibGacsClientService.Net
                 {
                     LogHelper.LogWarning(logger, $"RemoveDefaultConfigurationObserver: RPC client not available - {e.Message}");
                     error = GacsClientServiceErrorHelper.MakeError(
-                        GacsClientServiceError.kComponent,
+                        GacsClientServiceError.ErrorDomainService,
                         (int)CwaGacsCommonErrorCodes.CommonErrorCode.kInternalError,
                         e.Message);
                     return false;

@@ -11,8 +11,6 @@ namespace LibGacsClientService.Net
         /// </summary>
         public const string ErrorDomainGacs = "CtxGacs";
         public const string ErrorDomainService = "LibGacsClientService.Net";
-        /// <summary>This library's own domain, the one the Legacy flow writes out for the same errors.</summary>
-        public const string kComponent = ErrorDomainService;
         public const string ErrorDomainLegacy = "LibGacsClientService.Net.Legacy";
         public const string ErrorDomainUserOverrideStorage = "LibGacsClientService.Net.Registry";
         public const string ErrorDomainConfiguration = "Configuration";

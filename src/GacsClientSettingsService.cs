@@ -159,14 +159,14 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         // storage.
         if (overridableResult == null || !overridableResult.IsSuccess || overridableResult.SettingValue == null)
         {
-            error = overridableResult?.Error ?? new CtxErrorCLI("LibGacsClientService.Net", 1002);
+            error = overridableResult?.Error ?? new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.OverridabilityCheckFailed);
             return false;
         }
 
         // 1001 means the category was read successfully but does not allow user overrides.
         if (!overridableResult.SettingValue.Value)
         {
-            error = new CtxErrorCLI("LibGacsClientService.Net", 1001);
+            error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.SettingsNotOverridable);
             return false;
         }
 
@@ -185,13 +185,13 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         var overridableResult = rpcClient.AreSettingsOverridableForCategory(handle, category, finalOptions);
         if (overridableResult == null || !overridableResult.IsSuccess || overridableResult.SettingValue == null)
         {
-            error = overridableResult?.Error ?? new CtxErrorCLI("LibGacsClientService.Net", 1002);
+            error = overridableResult?.Error ?? new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.OverridabilityCheckFailed);
             return false;
         }
 
         if (!overridableResult.SettingValue.Value)
         {
-            error = new CtxErrorCLI("LibGacsClientService.Net", 1001);
+            error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.SettingsNotOverridable);
             return false;
         }
 
@@ -210,13 +210,13 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         var overridableResult = rpcClient.AreSettingsOverridableForCategory(handle, category, finalOptions);
         if (overridableResult == null || !overridableResult.IsSuccess || overridableResult.SettingValue == null)
         {
-            error = overridableResult?.Error ?? new CtxErrorCLI("LibGacsClientService.Net", 1002);
+            error = overridableResult?.Error ?? new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.OverridabilityCheckFailed);
             return false;
         }
 
         if (!overridableResult.SettingValue.Value)
         {
-            error = new CtxErrorCLI("LibGacsClientService.Net", 1001);
+            error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.SettingsNotOverridable);
             return false;
         }
 
@@ -279,7 +279,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         // A successful result with a null or empty value yields 5004 before parsing is attempted.
         if (string.IsNullOrEmpty(jsonStr))
         {
-            return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5004));
+            return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonEmptyValue));
         }
 
         try
@@ -292,14 +292,14 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
             // this exact attribute name at the top level.
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
-                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
+                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeNotFound));
             }
 
             // Only JSON true or false is accepted. Strings such as "true" and numbers such as 1
             // return 5003.
             if (prop.ValueKind != JsonValueKind.True && prop.ValueKind != JsonValueKind.False)
             {
-                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5003));
+                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeTypeMismatch));
             }
 
             // A parsed attribute carries the expiry, cache-hit and document-type flags of the JSON
@@ -310,7 +310,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         }
         catch (JsonException)
         {
-            return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5001));
+            return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonParseError));
         }
     }
 
@@ -343,7 +343,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         var jsonStr = jsonResult.SettingValue?.Value;
         if (string.IsNullOrEmpty(jsonStr))
         {
-            return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5004));
+            return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonEmptyValue));
         }
 
         try
@@ -352,14 +352,14 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
-                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
+                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeNotFound));
             }
 
             // TryGetInt32 rejects numbers that are not whole or fall outside the int range, for
             // example 3.5 or 3000000000. These return 5003, the same code as a non-number value.
             if (prop.ValueKind != JsonValueKind.Number || !prop.TryGetInt32(out int val))
             {
-                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5003));
+                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeTypeMismatch));
             }
 
             var returnVal = new GacsSettingValueCLI<int>(val, jsonResult.SettingValue!.IsExpired, jsonResult.SettingValue.IsCacheHit, jsonResult.SettingValue.DocumentType);
@@ -367,7 +367,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         }
         catch (JsonException)
         {
-            return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5001));
+            return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonParseError));
         }
     }
 
@@ -400,7 +400,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         var jsonStr = jsonResult.SettingValue?.Value;
         if (string.IsNullOrEmpty(jsonStr))
         {
-            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5004));
+            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonEmptyValue));
         }
 
         try
@@ -409,14 +409,14 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeNotFound));
             }
 
             // Only a JSON string is accepted. A number or boolean is not converted to text and
             // returns 5003.
             if (prop.ValueKind != JsonValueKind.String)
             {
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5003));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeTypeMismatch));
             }
 
             var val = new GacsSettingValueCLI<string>(prop.GetString()!, jsonResult.SettingValue!.IsExpired, jsonResult.SettingValue.IsCacheHit, jsonResult.SettingValue.DocumentType);
@@ -424,7 +424,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         }
         catch (JsonException)
         {
-            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5001));
+            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonParseError));
         }
     }
 
@@ -463,7 +463,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         var jsonStr = jsonResult.SettingValue?.Value;
         if (string.IsNullOrEmpty(jsonStr))
         {
-            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5004));
+            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonEmptyValue));
         }
 
         try
@@ -472,7 +472,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(attribute, out var prop))
             {
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5002));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonAttributeNotFound));
             }
 
             // Return raw JSON serialization of the attribute
@@ -481,7 +481,7 @@ public sealed class GacsClientSettingsService : IGacsClientSettingsService
         }
         catch (JsonException)
         {
-            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", 5001));
+            return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, GacsClientServiceError.JsonParseError));
         }
     }
 }

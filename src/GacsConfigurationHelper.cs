@@ -71,7 +71,7 @@ public static class GacsConfigurationHelper
         }
         catch (Exception ex)
         {
-            error = MakeError("Configuration", 4007, $"Failed to get primary site configuration: {ex.Message}");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.ConfigurationCreationFailed, $"Failed to get primary site configuration: {ex.Message}");
             return null;
         }
     }
@@ -89,7 +89,7 @@ public static class GacsConfigurationHelper
 
         if (string.IsNullOrWhiteSpace(configUrl))
         {
-            error = MakeError("Configuration", 4004, "configUrl cannot be null or empty");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.InvalidSiteData, "configUrl cannot be null or empty");
             return null;
         }
 
@@ -108,7 +108,7 @@ public static class GacsConfigurationHelper
         }
         catch (Exception ex)
         {
-            error = MakeError("Configuration", 4007, $"Failed to get configuration by URL: {ex.Message}");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.ConfigurationCreationFailed, $"Failed to get configuration by URL: {ex.Message}");
             return null;
         }
     }
@@ -122,20 +122,20 @@ public static class GacsConfigurationHelper
 
         if (store == null)
         {
-            error = MakeError("Configuration", 4003, "Store not found.");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.SiteNotFoundForUrl, "Store not found.");
             return false;
         }
 
         if (string.IsNullOrWhiteSpace(store.configUrl))
         {
-            error = MakeError("Configuration", 4004, "configUrl is required but empty");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.InvalidSiteData, "configUrl is required but empty");
             return false;
         }
 
         if (string.Equals(store.StoreType, STORETYPE_GATEWAY, StringComparison.OrdinalIgnoreCase) &&
             string.IsNullOrWhiteSpace(store.gatewayUrl))
         {
-            error = MakeError("Configuration", 4005,
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.GatewayUrlRequired,
                 "GatewayUrl is required for AM_SERVER_TYPE_GATEWAY store type");
             return false;
         }
@@ -166,7 +166,7 @@ public static class GacsConfigurationHelper
             UrlComponentsCLI? urlComps = null;
             if (UrlComponentsCLI.GetUrlComponentsFromUrlString(configUrl, ref urlComps) != UrlParseStatusCLI.kUrlParseStatusOK)
             {
-                error = MakeError("Configuration", 4004, $"Failed to parse configUrl: {configUrl}");
+                error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.InvalidSiteData, $"Failed to parse configUrl: {configUrl}");
                 return null;
             }
 
@@ -176,7 +176,7 @@ public static class GacsConfigurationHelper
             // components passed to the factory stay null.
             if (!string.IsNullOrWhiteSpace(gatewayUrl) && UrlComponentsCLI.GetUrlComponentsFromUrlString(gatewayUrl, ref gatewayUrlComps) != UrlParseStatusCLI.kUrlParseStatusOK)
             {
-                error = MakeError("Configuration", 4004, $"Failed to parse gateway url: {gatewayUrl}");
+                error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.InvalidSiteData, $"Failed to parse gateway url: {gatewayUrl}");
                 return null;
             }
 
@@ -219,7 +219,7 @@ public static class GacsConfigurationHelper
         {
             // Any exception from parsing, the factories or registry access becomes error 4007
             // instead of escaping.
-            error = MakeError("Configuration", 4007, $"Failed to create GACS configuration: {ex.Message}");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.ConfigurationCreationFailed, $"Failed to create GACS configuration: {ex.Message}");
             return null;
         }
     }
@@ -322,7 +322,7 @@ public static class GacsConfigurationHelper
             // general validation.
             if (string.IsNullOrWhiteSpace(storeInfo?.serviceRecordId))
             {
-                error = MakeError("Configuration", 4009, "No GACS store is configured.");
+                error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.GacsStoreNotFound, "No GACS store is configured.");
                 return null;
             }
 
@@ -333,7 +333,7 @@ public static class GacsConfigurationHelper
         }
         catch (Exception ex)
         {
-            error = MakeError("Configuration", 4007, $"Failed to get current GACS store configuration: {ex.Message}");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.ConfigurationCreationFailed, $"Failed to get current GACS store configuration: {ex.Message}");
         }
 
         return null;
@@ -360,7 +360,7 @@ public static class GacsConfigurationHelper
 
             if (string.IsNullOrWhiteSpace(storeInfo?.serviceRecordId))
             {
-                error = MakeError("Configuration", 4009, "No GACS store is configured.");
+                error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.GacsStoreNotFound, "No GACS store is configured.");
                 return null;
             }
 
@@ -372,7 +372,7 @@ public static class GacsConfigurationHelper
         }
         catch (Exception ex)
         {
-            error = MakeError("Configuration", 4007, $"Failed to get current GACS store configuration (impersonated): {ex.Message}");
+            error = MakeError(GacsClientServiceError.ErrorDomainConfiguration, GacsClientServiceError.ConfigurationCreationFailed, $"Failed to get current GACS store configuration (impersonated): {ex.Message}");
         }
 
         return null;

@@ -140,10 +140,10 @@ namespace LibGacsClientService.Net
                 // Empty input is rejected before the native call. It reports 3001, the same code
                 // used when an exception is caught.
                 if (string.IsNullOrEmpty(category))
-                    return CreateErrorResultFromLegacyCode<bool>(3001, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<bool>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
 
                 if (string.IsNullOrEmpty(key))
-                    return CreateErrorResultFromLegacyCode<bool>(3001, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<bool>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
 
                 bool boolValue = false;
                 LogHelper.LogInfo(this.logger, $"Calling CtxSettings.GetBoolean with category={category}, key={key}");
@@ -165,7 +165,7 @@ namespace LibGacsClientService.Net
             {
                 // Any exception from the native layer becomes status 3001, with the exception
                 // message as the Reason.
-                return CreateErrorResultFromLegacyCode<bool>(3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                return CreateErrorResultFromLegacyCode<bool>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
             }
         }
 
@@ -174,10 +174,10 @@ namespace LibGacsClientService.Net
             try
             {
                 if (string.IsNullOrEmpty(category))
-                    return CreateErrorResultFromLegacyCode<int>(3001, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<int>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
 
                 if (string.IsNullOrEmpty(key))
-                    return CreateErrorResultFromLegacyCode<int>(3001, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<int>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
 
                 int intValue = 0;
                 LogHelper.LogInfo(this.logger, $"Calling CtxSettings.GetNumeric with category={category}, key={key}");
@@ -195,7 +195,7 @@ namespace LibGacsClientService.Net
             }
             catch (Exception ex)
             {
-                return CreateErrorResultFromLegacyCode<int>(3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                return CreateErrorResultFromLegacyCode<int>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
             }
         }
 
@@ -204,10 +204,10 @@ namespace LibGacsClientService.Net
             try
             {
                 if (string.IsNullOrEmpty(category))
-                    return CreateErrorResultFromLegacyCode<string>(3001, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<string>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } });
 
                 if (string.IsNullOrEmpty(key))
-                    return CreateErrorResultFromLegacyCode<string>(3001, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
+                    return CreateErrorResultFromLegacyCode<string>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Key cannot be null or empty" } });
 
                 // The native string read fills stringValue, which is returned only when result is
                 // 0.
@@ -222,7 +222,7 @@ namespace LibGacsClientService.Net
             }
             catch (Exception ex)
             {
-                return CreateErrorResultFromLegacyCode<string>(3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                return CreateErrorResultFromLegacyCode<string>(GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
             }
         }
 
@@ -245,7 +245,7 @@ namespace LibGacsClientService.Net
             // An empty stored value cannot be parsed, so it is reported as JSON_VALUE_INVALID
             // before parsing is tried.
             if (string.IsNullOrEmpty(jsonText))
-                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_VALUE_INVALID));
+                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_VALUE_INVALID));
 
             try
             {
@@ -256,11 +256,11 @@ namespace LibGacsClientService.Net
                 // object. Nested paths such as "a.b" are not resolved, and a root that is not an
                 // object has no attributes.
                 if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
-                    return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
+                    return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // Only JSON true or false are accepted. A string "true" or the number 1 gives
                 // ATTRIBUTE_WRONG_TYPE.
                 if (prop.ValueKind != System.Text.Json.JsonValueKind.True && prop.ValueKind != System.Text.Json.JsonValueKind.False)
-                    return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
+                    return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
 
                 // The metadata is copied from the underlying read, which the legacy path always
                 // builds as not expired, not a cache hit, with an ADMX dictionary document type.
@@ -274,7 +274,7 @@ namespace LibGacsClientService.Net
             {
                 // Only JSON parse errors are mapped here. The error source differs from the
                 // native-code errors, which use the ".Legacy" source.
-                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_PARSE_FAILED));
+                return GacsGetSettingResultCLI<bool>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_PARSE_FAILED));
             }
         }
 
@@ -286,17 +286,17 @@ namespace LibGacsClientService.Net
 
             var jsonText = jsonResult.SettingValue?.Value;
             if (string.IsNullOrEmpty(jsonText))
-                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_VALUE_INVALID));
+                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_VALUE_INVALID));
 
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
                 if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
-                    return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
+                    return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // The value must be a JSON number that fits in Int32. For example, 42 succeeds,
                 // while 1.5 or 3000000000 gives ATTRIBUTE_WRONG_TYPE rather than being truncated.
                 if (prop.ValueKind != System.Text.Json.JsonValueKind.Number || !prop.TryGetInt32(out int intValue))
-                    return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
+                    return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
 
                 return GacsGetSettingResultCLI<int>.CreateSuccess(new GacsSettingValueCLI<int>(
                     intValue,
@@ -306,7 +306,7 @@ namespace LibGacsClientService.Net
             }
             catch (System.Text.Json.JsonException)
             {
-                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_PARSE_FAILED));
+                return GacsGetSettingResultCLI<int>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_PARSE_FAILED));
             }
         }
 
@@ -318,16 +318,16 @@ namespace LibGacsClientService.Net
 
             var jsonText = jsonResult.SettingValue?.Value;
             if (string.IsNullOrEmpty(jsonText))
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_VALUE_INVALID));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_VALUE_INVALID));
 
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
                 if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
-                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
+                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
                 // Only a JSON string is accepted. A number such as 5 is not converted to "5".
                 if (prop.ValueKind != System.Text.Json.JsonValueKind.String)
-                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
+                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_WRONG_TYPE));
 
                 return GacsGetSettingResultCLI<string>.CreateSuccess(new GacsSettingValueCLI<string>(
                     prop.GetString(),
@@ -337,7 +337,7 @@ namespace LibGacsClientService.Net
             }
             catch (System.Text.Json.JsonException)
             {
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_PARSE_FAILED));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_PARSE_FAILED));
             }
         }
 
@@ -349,13 +349,13 @@ namespace LibGacsClientService.Net
 
             var jsonText = jsonResult.SettingValue?.Value;
             if (string.IsNullOrEmpty(jsonText))
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_VALUE_INVALID));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_VALUE_INVALID));
 
             try
             {
                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(jsonText);
                 if (jsonDoc.RootElement.ValueKind != System.Text.Json.JsonValueKind.Object || !jsonDoc.RootElement.TryGetProperty(attribute, out var prop))
-                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
+                    return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.ATTRIBUTE_NOT_FOUND));
 
                 // GetRawText returns the attribute's JSON text exactly as written, of any kind.
                 // For example, a string attribute comes back as "\"abc\"" with its quotes, and an
@@ -368,7 +368,7 @@ namespace LibGacsClientService.Net
             }
             catch (System.Text.Json.JsonException)
             {
-                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI("LibGacsClientService.Net", (int)StatusCodesCLI.JSON_PARSE_FAILED));
+                return GacsGetSettingResultCLI<string>.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainService, (int)StatusCodesCLI.JSON_PARSE_FAILED));
             }
         }
 
@@ -386,7 +386,7 @@ namespace LibGacsClientService.Net
             // The context may be omitted, and CtxErrorCLI always receives a non-null dictionary.
             context = context ?? new Dictionary<string, string>();
 
-            var ctxError = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", statusCode, context);
+            var ctxError = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, statusCode, context);
             return GacsGetSettingResultCLI<T>.CreateError(ctxError);
         }
 
@@ -396,7 +396,7 @@ namespace LibGacsClientService.Net
             // This check runs outside the try, so the empty-category error is returned directly
             // rather than through the exception path.
             if (string.IsNullOrEmpty(category))
-                return GacsAreSettingsOverridableResultCLI.CreateError(new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } }));
+                return GacsAreSettingsOverridableResultCLI.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", "Category cannot be null or empty" } }));
 
             try
             {
@@ -407,11 +407,11 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return GacsAreSettingsOverridableResultCLI.CreateSuccess(new GacsSettingValueCLI<bool>(bOverridable, false, false, GacsGetSettingDocumentTypeCLI.ADMX_DICTIONARY));
                 else
-                    return GacsAreSettingsOverridableResultCLI.CreateError(new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret, new Dictionary<string, string> { { "Reason", $"CtxSettings.GetPermission returned {ret}" } }));
+                    return GacsAreSettingsOverridableResultCLI.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret, new Dictionary<string, string> { { "Reason", $"CtxSettings.GetPermission returned {ret}" } }));
             }
             catch (Exception ex)
             {
-                return GacsAreSettingsOverridableResultCLI.CreateError(new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } }));
+                return GacsAreSettingsOverridableResultCLI.CreateError(new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } }));
             }
         }
 
@@ -429,13 +429,13 @@ namespace LibGacsClientService.Net
 
                 // A non-zero native code is kept as the error status, and no Reason context is
                 // attached on this path.
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret != 0 ? ret : 3001);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogError(this.logger, $"Exception in SetUserOverrideBool: {ex.Message}");
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
                 return false;
             }
         }
@@ -448,13 +448,13 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret != 0 ? ret : 3001);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogError(this.logger, $"Exception in SetUserOverrideInt: {ex.Message}");
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
                 return false;
             }
         }
@@ -467,13 +467,13 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret != 0 ? ret : 3001);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogError(this.logger, $"Exception in SetUserOverrideString: {ex.Message}");
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
                 return false;
             }
         }
@@ -488,13 +488,13 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret != 0 ? ret : 3001);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogError(this.logger, $"Exception in RemoveUserOverride: {ex.Message}");
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
                 return false;
             }
         }
@@ -508,13 +508,13 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", ret != 0 ? ret : 3001);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.LogError(this.logger, $"Exception in ClearAllUserOverrides: {ex.Message}");
-                error = new CtxUtils.CLI.CtxErrorCLI("LibGacsClientService.Net.Legacy", 3001, new Dictionary<string, string> { { "Reason", ex.Message } });
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, GacsClientServiceError.LegacySettingsError, new Dictionary<string, string> { { "Reason", ex.Message } });
                 return false;
             }
         }

@@ -377,8 +377,8 @@ namespace LibGacsClientService.Net
             // 3501 is the code this adapter uses for every unsupported observer operation and
             // every caught observer failure.
             error = GacsClientServiceErrorHelper.MakeError(
-                "LibGacsClientService.Net",
-                3501,
+                GacsClientServiceError.ErrorDomainService,
+                GacsClientServiceError.RpcClientNotAvailable,
                 "AddConfigurationObserver is not supported in legacy flow");
             return false;
         }
@@ -391,8 +391,8 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, "RemoveConfigurationObserver: observer is null", CURRENT_FILE_NAME, nameof(RemoveConfigurationObserver), 307);
                 error = GacsClientServiceErrorHelper.MakeError(
-                    "LibGacsClientService.Net",
-                    3101,
+                    GacsClientServiceError.ErrorDomainService,
+                    GacsClientServiceError.InvalidArgument,
                     "observer is null");
                 return false;
             }
@@ -407,8 +407,8 @@ namespace LibGacsClientService.Net
             {
                 LogHelper.LogError(logger, $"RemoveConfigurationObserver: {ex.Message}", CURRENT_FILE_NAME, nameof(RemoveConfigurationObserver), 322);
                 error = GacsClientServiceErrorHelper.MakeError(
-                    "LibGacsClientService.Net",
-                    3501,
+                    GacsClientServiceError.ErrorDomainService,
+                    GacsClientServiceError.RpcClientNotAvailable,
                     ex.Message);
                 return false;
             }
@@ -418,8 +418,8 @@ namespace LibGacsClientService.Net
         {
             LogHelper.LogError(logger, "AddDefaultConfigurationObserver: Not supported in legacy flow", CURRENT_FILE_NAME, nameof(AddDefaultConfigurationObserver), 333);
             error = GacsClientServiceErrorHelper.MakeError(
-                "LibGacsClientService.Net",
-                3501,
+                GacsClientServiceError.ErrorDomainService,
+                GacsClientServiceError.RpcClientNotAvailable,
                 "AddDefaultConfigurationObserver is not supported in legacy flow");
             return false;
         }
@@ -428,8 +428,8 @@ namespace LibGacsClientService.Net
         {
             LogHelper.LogError(logger, "RemoveDefaultConfigurationObserver: Not supported in legacy flow", CURRENT_FILE_NAME, nameof(RemoveDefaultConfigurationObserver), 343);
             error = GacsClientServiceErrorHelper.MakeError(
-                "LibGacsClientService.Net",
-                3501,
+                GacsClientServiceError.ErrorDomainService,
+                GacsClientServiceError.RpcClientNotAvailable,
                 "RemoveDefaultConfigurationObserver is not supported in legacy flow");
             return false;
         }

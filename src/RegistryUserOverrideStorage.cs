@@ -26,19 +26,19 @@ namespace LibGacsClientService.Net
             // invalid-input code.
             if (string.IsNullOrWhiteSpace(category))
             {
-                error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2101);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideInvalidParameter);
                 return false;
             }
             if (string.IsNullOrWhiteSpace(key))
             {
-                error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2101);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideInvalidParameter);
                 return false;
             }
             // Check for invalid registry path characters
             if (category.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) >= 0 ||
                 key.IndexOfAny(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' }) >= 0)
             {
-                error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2101);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideInvalidParameter);
                 return false;
             }
             return true;
@@ -49,18 +49,18 @@ namespace LibGacsClientService.Net
         /// </summary>
         private static void HandleRegistryException(Exception ex, ref ICtxErrorCLI error)
         {
-            int errorCode = 2105; // GenericError
+            int errorCode = GacsClientServiceError.UserOverrideRegistryError;
             // Both a SecurityException and UnauthorizedAccessException map to 2103, so reads and
             // writes share one denied code.
             if (ex is System.Security.SecurityException || ex is UnauthorizedAccessException)
             {
-                errorCode = 2103; // ReadPermissionDenied or WritePermissionDenied
+                errorCode = GacsClientServiceError.UserOverrideAccessDenied;
             }
             else if (ex is ArgumentException)
             {
-                errorCode = 2101; // Invalid Category or Key
+                errorCode = GacsClientServiceError.UserOverrideInvalidParameter;
             }
-            error = new CtxErrorCLI("LibGacsClientService.Net.Registry", errorCode);
+            error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, errorCode);
         }
 
         /// <summary>
@@ -78,14 +78,14 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
                     object? rawValue = registryKey.GetValue(key);
                     if (rawValue == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
@@ -115,7 +115,7 @@ namespace LibGacsClientService.Net
                                 value = parsedInt != 0;
                                 return true;
                             }
-                            error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2104); // Unexpected type
+                            error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideInvalidValue);
                             return false;
                         default:
                             try
@@ -156,14 +156,14 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
                     object? rawValue = registryKey.GetValue(key);
                     if (rawValue == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
@@ -203,14 +203,14 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
                     object? rawValue = registryKey.GetValue(key);
                     if (rawValue == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2102); // Not found
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideNotFound);
                         return false;
                     }
 
@@ -243,7 +243,7 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2103); // Permission denied
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideAccessDenied);
                         return false;
                     }
                     // Stored as DWORD 1/0 so GetIntOverride can read the same value.
@@ -272,7 +272,7 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2103); // Permission denied
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideAccessDenied);
                         return false;
                     }
                     registryKey.SetValue(key, value, RegistryValueKind.DWord);
@@ -307,7 +307,7 @@ namespace LibGacsClientService.Net
                 {
                     if (registryKey == null)
                     {
-                        error = new CtxErrorCLI("LibGacsClientService.Net.Registry", 2103); // Permission denied
+                        error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainUserOverrideStorage, GacsClientServiceError.UserOverrideAccessDenied);
                         return false;
                     }
                     registryKey.SetValue(key, value, RegistryValueKind.String);
