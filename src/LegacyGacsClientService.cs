@@ -12,13 +12,11 @@ namespace LibGacsClientService.Net
     /// </summary>
     internal sealed class LegacyGacsClientService : IGacsClientServiceBackend
     {
-        private const string CURRENT_FILE_NAME = @"C:\jenkins\workspace\WA_cwawindowscommon_release-2610\GacsClientService.Net\LegacyGacsClientService.cs";
-
         public static LegacyGacsClientService Create(ICtxUtilsLoggerDelegateCLI logger, string sdkPath, bool initUserContext)
         {
-            LogHelper.LogInfo(logger, "Creating GacsClientService singleton.", CURRENT_FILE_NAME, nameof(Create), 37);
+            LogHelper.LogInfo(logger, "Creating GacsClientService singleton.");
 
-            LogHelper.LogInfo(logger, $"Creating LegacySettingsService with sdkPath: {sdkPath}, initUserContext: {initUserContext}", CURRENT_FILE_NAME, nameof(Create), 38);
+            LogHelper.LogInfo(logger, $"Creating LegacySettingsService with sdkPath: {sdkPath}, initUserContext: {initUserContext}");
             // initUserContext is passed through unchanged; SwitchUserContext can later rebuild the
             // settings order on this same object.
             var legacyService = new LegacyCtxSettingsService(logger, sdkPath, initUserContext);
@@ -26,7 +24,7 @@ namespace LibGacsClientService.Net
             // so settings reads, overrides, storage resets and feature flags all act on one store.
             LegacyGacsClientService instance = new(logger, sdkPath, legacyService, legacyService);
             
-            LogHelper.LogInfo(logger, "GacsClientService singleton created successfully.", CURRENT_FILE_NAME, nameof(Create), 42);
+            LogHelper.LogInfo(logger, "GacsClientService singleton created successfully.");
             return instance;
         }
 
@@ -59,7 +57,7 @@ namespace LibGacsClientService.Net
             this.legacyService = legacyService;
             this.legacyAPIs = legacyAPIs;
 
-            LogHelper.LogInfo(logger, "Legacy flow initialized.", CURRENT_FILE_NAME, ".ctor", 61);
+            LogHelper.LogInfo(logger, "Legacy flow initialized.");
         }
 
         /// <summary>
@@ -88,7 +86,7 @@ namespace LibGacsClientService.Net
             // take this lock.
             lock (userContextLock)
             {
-                LogHelper.LogInfo(logger, "SwitchUserContext: Setting storage path to '" + storagePath + "'", CURRENT_FILE_NAME, nameof(SwitchUserContext), 82);
+                LogHelper.LogInfo(logger, "SwitchUserContext: Setting storage path to '" + storagePath + "'");
                 
                 // Update storage path and reinitialize settings object
                 if (legacyService is LegacyCtxSettingsService legacyCtxService)
@@ -107,23 +105,23 @@ namespace LibGacsClientService.Net
                 }
                 else
                 {
-                    LogHelper.LogWarning(logger, "SwitchUserContext: Legacy service not available for storage path update.", CURRENT_FILE_NAME, nameof(SwitchUserContext), 95);
+                    LogHelper.LogWarning(logger, "SwitchUserContext: Legacy service not available for storage path update.");
                 }
                 
-                LogHelper.LogInfo(logger, "SwitchUserContext completed successfully.", CURRENT_FILE_NAME, nameof(SwitchUserContext), 98);
+                LogHelper.LogInfo(logger, "SwitchUserContext completed successfully.");
             }
         }
 
         public void RefreshDefaultHandle(GacsClientService.RefreshTrigger trigger, bool removeCurrentConfiguration)
         {
             // Legacy uses legacy APIs, hence just log and return
-            LogHelper.LogWarning(logger, "RefreshDefaultHandle: Not applicable in legacy flow", CURRENT_FILE_NAME, nameof(RefreshDefaultHandle), 104);
+            LogHelper.LogWarning(logger, "RefreshDefaultHandle: Not applicable in legacy flow");
         }
 
         public IGacsClientHandleCLI GetOrCreateDefaultHandle()
         {
             // Legacy flow does not need default handle, hence just log and return null
-            LogHelper.LogInfo(logger, "Default handle not present, attempting to create one based on CWA registry entry", CURRENT_FILE_NAME, nameof(GetOrCreateDefaultHandle), 118);
+            LogHelper.LogInfo(logger, "Default handle not present, attempting to create one based on CWA registry entry");
             // Callers receive null despite the non-nullable return type; the null-forgiving
             // operator only silences the compiler. Passing this null to the handle-based settings
             // methods is the same as calling their handle-less overloads.
@@ -133,7 +131,7 @@ namespace LibGacsClientService.Net
         public void SetDefaultHandle(IGacsClientHandleCLI handle)
         {
             // In Legacy flow, nothing is to be done
-            LogHelper.LogWarning(logger, "SetDefaultHandle: Not applicable in legacy flow, ignoring.", CURRENT_FILE_NAME, nameof(SetDefaultHandle), 124);
+            LogHelper.LogWarning(logger, "SetDefaultHandle: Not applicable in legacy flow, ignoring.");
         }
 
         // Settings APIs
@@ -373,7 +371,7 @@ namespace LibGacsClientService.Net
         {
             // Adding an observer fails through the error result, not an exception, so callers that
             // check the bool keep working in this flow.
-            LogHelper.LogError(logger, "AddConfigurationObserver: Not supported in legacy flow", CURRENT_FILE_NAME, nameof(AddConfigurationObserver), 293);
+            LogHelper.LogError(logger, "AddConfigurationObserver: Not supported in legacy flow");
             // 3501 is the code this adapter uses for every unsupported observer operation and
             // every caught observer failure.
             error = GacsClientServiceErrorHelper.MakeError(
@@ -389,7 +387,7 @@ namespace LibGacsClientService.Net
             // from the 3501 returned for every other failure.
             if (observer is null)
             {
-                LogHelper.LogError(logger, "RemoveConfigurationObserver: observer is null", CURRENT_FILE_NAME, nameof(RemoveConfigurationObserver), 307);
+                LogHelper.LogError(logger, "RemoveConfigurationObserver: observer is null");
                 error = GacsClientServiceErrorHelper.MakeError(
                     GacsClientServiceError.ErrorDomainService,
                     GacsClientServiceError.InvalidArgument,
@@ -405,7 +403,7 @@ namespace LibGacsClientService.Net
             }
             catch (Exception ex)
             {
-                LogHelper.LogError(logger, $"RemoveConfigurationObserver: {ex.Message}", CURRENT_FILE_NAME, nameof(RemoveConfigurationObserver), 322);
+                LogHelper.LogError(logger, $"RemoveConfigurationObserver: {ex.Message}");
                 error = GacsClientServiceErrorHelper.MakeError(
                     GacsClientServiceError.ErrorDomainService,
                     GacsClientServiceError.RpcClientNotAvailable,
@@ -416,7 +414,7 @@ namespace LibGacsClientService.Net
 
         public bool AddDefaultConfigurationObserver(IGacsConfigurationObserver observer, ref ICtxErrorCLI error)
         {
-            LogHelper.LogError(logger, "AddDefaultConfigurationObserver: Not supported in legacy flow", CURRENT_FILE_NAME, nameof(AddDefaultConfigurationObserver), 333);
+            LogHelper.LogError(logger, "AddDefaultConfigurationObserver: Not supported in legacy flow");
             error = GacsClientServiceErrorHelper.MakeError(
                 GacsClientServiceError.ErrorDomainService,
                 GacsClientServiceError.RpcClientNotAvailable,
@@ -426,7 +424,7 @@ namespace LibGacsClientService.Net
 
         public bool RemoveDefaultConfigurationObserver(IGacsConfigurationObserver observer, ref ICtxErrorCLI error)
         {
-            LogHelper.LogError(logger, "RemoveDefaultConfigurationObserver: Not supported in legacy flow", CURRENT_FILE_NAME, nameof(RemoveDefaultConfigurationObserver), 343);
+            LogHelper.LogError(logger, "RemoveDefaultConfigurationObserver: Not supported in legacy flow");
             error = GacsClientServiceErrorHelper.MakeError(
                 GacsClientServiceError.ErrorDomainService,
                 GacsClientServiceError.RpcClientNotAvailable,
