@@ -269,7 +269,7 @@ namespace LibGacsClientService.Net
                 GetGacsPipeName(),
                 username,
                 logger,
-                (IGacsRpcClientDelegateCLI)rpcClientDelegate,
+                rpcClientDelegate,
                 connectTimeoutMs,
                 readTimeoutMs);
 
@@ -576,19 +576,17 @@ namespace LibGacsClientService.Net
                     // If the callback arrives after the 5-second timeout, it still completes the
                     // captured TaskCompletionSource, and the result is dropped. TrySetResult keeps
                     // a late or duplicate callback from throwing.
-                    completionSource?.TrySetResult(result);
+                    completionSource.TrySetResult(result);
                 });
 
             // Wait for callback
             if (!task.Wait(TimeSpan.FromSeconds(5)))
             {
                 LogHelper.LogError(logger, "CreateDefaultHandleFromHybridJson: Timed out waiting for async callback (5 seconds)");
-                completionSource = null;
                 return false;
             }
 
             var result = task.Result;
-            completionSource = null;
 
             if (result.IsSuccess && result.Handle != null)
             {
@@ -657,18 +655,16 @@ namespace LibGacsClientService.Net
             // Call AsyncAddConfigurationAndGetHandle which posts result via callback
             rpcClientLocal.AsyncAddConfigurationAndGetHandle(
                 configuration,
-                (result) => completionSource?.TrySetResult(result));
+                (result) => completionSource.TrySetResult(result));
 
             // Wait for callback to complete using TaskCompletionSource
             if (!task.Wait(TimeSpan.FromSeconds(5)))
             {
                 LogHelper.LogError(logger, "AddConfigurationAndGetHandle: Timed out waiting for async callback (5 seconds)");
-                completionSource = null;
                 return null;
             }
 
             var result = task.Result;
-            completionSource = null;
 
             if (result.IsSuccess && result.Handle != null)
             {
@@ -783,7 +779,7 @@ namespace LibGacsClientService.Net
                     // This is called under contextNotFoundRetryLock and then takes
                     // defaultHandleLock. Nothing in this class takes those two locks in the
                     // opposite order.
-                    RefreshDefaultHandle(Net.GacsClientService.RefreshTrigger.ContextRetry, false);
+                    RefreshDefaultHandle(GacsClientService.RefreshTrigger.ContextRetry, false);
                 }
 
                 // The method returns true even when the rebuild failed. Callers fetch the handle

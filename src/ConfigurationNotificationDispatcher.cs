@@ -88,7 +88,7 @@ namespace LibGacsClientService.Net
         {
             // Only the first caller proceeds, so the events are disposed once even under
             // concurrent Dispose calls.
-            if (System.Threading.Interlocked.CompareExchange(ref disposed, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref disposed, 1, 0) != 0)
                 return;
 
             Stop();

@@ -67,7 +67,7 @@ namespace LibGacsClientService.Net
                         {
                             // Any nonzero number means on; Convert.ToInt32 also accepts numeric
                             // strings, and a non-numeric value throws into the catch below.
-                            state = (Convert.ToInt32(value) != 0) ? true : false;
+                            state = Convert.ToInt32(value) != 0;
                             return FEATUREFLAG_SETTINGS_STATUS_SUCCESS;
                         }
                     }
@@ -107,7 +107,7 @@ namespace LibGacsClientService.Net
                         if (value != null)
                         {
                             // The per-user value wins over the machine value when both exist.
-                            state = (Convert.ToInt32(value) != 0) ? true : false;
+                            state = Convert.ToInt32(value) != 0;
                             return state;
                         }
                     }
@@ -121,7 +121,7 @@ namespace LibGacsClientService.Net
                         var value = key.GetValue(FEATUREFLAG_REGVALUE_INSTALLER_NAME);
                         if (value != null)
                         {
-                            state = (Convert.ToInt32(value) != 0) ? true : false;
+                            state = Convert.ToInt32(value) != 0;
                             return state;
                         }
                     }

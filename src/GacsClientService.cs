@@ -43,7 +43,7 @@ namespace LibGacsClientService.Net
         /// </summary>
         private bool _hasStoragePath = false;
 
-        private readonly CtxUtils.CLI.ICtxUtilsLoggerDelegateCLI logger;
+        private readonly ICtxUtilsLoggerDelegateCLI logger;
         private readonly string sdkPath;
         private readonly bool initUserContext;
 
@@ -54,7 +54,7 @@ namespace LibGacsClientService.Net
 
         private int disposed = 0;
 
-        private GacsClientService(IGacsClientServiceBackend backend, CtxUtils.CLI.ICtxUtilsLoggerDelegateCLI logger, string sdkPath, bool initUserContext)
+        private GacsClientService(IGacsClientServiceBackend backend, ICtxUtilsLoggerDelegateCLI logger, string sdkPath, bool initUserContext)
         {
             _active = backend;
             this.logger = logger;
@@ -532,58 +532,55 @@ namespace LibGacsClientService.Net
         public GacsGetSettingResultCLI<bool> GetBoolSetting(IGacsClientHandleCLI handle, string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            // The cast selects the handle-based interface overload. The backend type must
-            // implement `IGacsClientSettingsService`, otherwise the cast throws
-            // `InvalidCastException`.
-            return ((IGacsClientSettingsService)CurrentBackend()).GetBoolSetting(handle, category, key, options);
+            return CurrentBackend().GetBoolSetting(handle, category, key, options);
         }
 
         public GacsGetSettingResultCLI<int> GetIntSetting(IGacsClientHandleCLI handle, string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetIntSetting(handle, category, key, options);
+            return CurrentBackend().GetIntSetting(handle, category, key, options);
         }
 
         public GacsGetSettingResultCLI<string> GetStringSetting(IGacsClientHandleCLI handle, string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetStringSetting(handle, category, key, options);
+            return CurrentBackend().GetStringSetting(handle, category, key, options);
         }
 
         public GacsGetSettingResultCLI<string> GetJsonSetting(IGacsClientHandleCLI handle, string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetJsonSetting(handle, category, key, options);
+            return CurrentBackend().GetJsonSetting(handle, category, key, options);
         }
 
         public GacsGetSettingResultCLI<bool> GetBoolSettingAttribute(IGacsClientHandleCLI handle, string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetBoolSettingAttribute(handle, category, key, attribute, options);
+            return CurrentBackend().GetBoolSettingAttribute(handle, category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<int> GetIntSettingAttribute(IGacsClientHandleCLI handle, string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetIntSettingAttribute(handle, category, key, attribute, options);
+            return CurrentBackend().GetIntSettingAttribute(handle, category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<string> GetStringSettingAttribute(IGacsClientHandleCLI handle, string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetStringSettingAttribute(handle, category, key, attribute, options);
+            return CurrentBackend().GetStringSettingAttribute(handle, category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<string> GetJsonSettingAttribute(IGacsClientHandleCLI handle, string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).GetJsonSettingAttribute(handle, category, key, attribute, options);
+            return CurrentBackend().GetJsonSettingAttribute(handle, category, key, attribute, options);
         }
 
         public GacsAreSettingsOverridableResultCLI AreSettingsOverridableForCategory(IGacsClientHandleCLI handle, string category, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).AreSettingsOverridableForCategory(handle, category, options);
+            return CurrentBackend().AreSettingsOverridableForCategory(handle, category, options);
         }
 
         // ---- IGacsClientSettingsService legacy (default-handle) ----------
@@ -591,57 +588,55 @@ namespace LibGacsClientService.Net
         public GacsGetSettingResultCLI<bool> GetBoolSetting(string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            // The cast selects the default-handle overload from `IGacsClientService`, which shares
-            // the method name with the handle-based overload.
-            return ((IGacsClientService)CurrentBackend()).GetBoolSetting(category, key, options);
+            return CurrentBackend().GetBoolSetting(category, key, options);
         }
 
         public GacsGetSettingResultCLI<int> GetIntSetting(string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetIntSetting(category, key, options);
+            return CurrentBackend().GetIntSetting(category, key, options);
         }
 
         public GacsGetSettingResultCLI<string> GetStringSetting(string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetStringSetting(category, key, options);
+            return CurrentBackend().GetStringSetting(category, key, options);
         }
 
         public GacsGetSettingResultCLI<string> GetJsonSetting(string category, string key, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetJsonSetting(category, key, options);
+            return CurrentBackend().GetJsonSetting(category, key, options);
         }
 
         public GacsGetSettingResultCLI<bool> GetBoolSettingAttribute(string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetBoolSettingAttribute(category, key, attribute, options);
+            return CurrentBackend().GetBoolSettingAttribute(category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<int> GetIntSettingAttribute(string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetIntSettingAttribute(category, key, attribute, options);
+            return CurrentBackend().GetIntSettingAttribute(category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<string> GetStringSettingAttribute(string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetStringSettingAttribute(category, key, attribute, options);
+            return CurrentBackend().GetStringSettingAttribute(category, key, attribute, options);
         }
 
         public GacsGetSettingResultCLI<string> GetJsonSettingAttribute(string category, string key, string attribute, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).GetJsonSettingAttribute(category, key, attribute, options);
+            return CurrentBackend().GetJsonSettingAttribute(category, key, attribute, options);
         }
 
         public GacsAreSettingsOverridableResultCLI AreSettingsOverridableForCategory(string category, IGacsGetSettingOptionsCLI options)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).AreSettingsOverridableForCategory(category, options);
+            return CurrentBackend().AreSettingsOverridableForCategory(category, options);
         }
 
         // ---- IGacsClientSettingsService overrides ------------------------
@@ -649,37 +644,37 @@ namespace LibGacsClientService.Net
         public bool SetUserOverrideBool(IGacsClientHandleCLI handle, string category, string key, bool value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).SetUserOverrideBool(handle, category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideBool(handle, category, key, value, options, ref error);
         }
 
         public bool SetUserOverrideBool(string category, string key, bool value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).SetUserOverrideBool(category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideBool(category, key, value, options, ref error);
         }
 
         public bool SetUserOverrideInt(IGacsClientHandleCLI handle, string category, string key, int value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).SetUserOverrideInt(handle, category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideInt(handle, category, key, value, options, ref error);
         }
 
         public bool SetUserOverrideInt(string category, string key, int value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).SetUserOverrideInt(category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideInt(category, key, value, options, ref error);
         }
 
         public bool SetUserOverrideString(IGacsClientHandleCLI handle, string category, string key, string value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientSettingsService)CurrentBackend()).SetUserOverrideString(handle, category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideString(handle, category, key, value, options, ref error);
         }
 
         public bool SetUserOverrideString(string category, string key, string value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             ThrowIfDisposed();
-            return ((IGacsClientService)CurrentBackend()).SetUserOverrideString(category, key, value, options, ref error);
+            return CurrentBackend().SetUserOverrideString(category, key, value, options, ref error);
         }
 
         public bool RemoveUserOverride(string category, string key, ref ICtxErrorCLI error)
@@ -973,9 +968,7 @@ namespace LibGacsClientService.Net
         public (int, string) GetString(uint category, string path, string name, CtxSettings.SettingsFromStorage settingsStorage = CtxSettings.SettingsFromStorage.SETTINGS_FROM_ALL)
         {
             ThrowIfDisposed();
-            // The cast to `ILegacySettingAPIs` picks this `GetString` overload. The default
-            // storage argument is forwarded explicitly, so it applies to both flows.
-            return ((ILegacySettingAPIs)CurrentBackend()).GetString(category, path, name, settingsStorage);
+            return CurrentBackend().GetString(category, path, name, settingsStorage);
         }
 
         public (int, bool) GetFeatureFlag(string name)

@@ -315,9 +315,7 @@ public static class GacsConfigurationHelper
 
         try
         {
-            var listOfStores = cwaHelper.GetGacsStoreInfo();
-
-            var storeInfo = listOfStores;
+            var storeInfo = cwaHelper.GetGacsStoreInfo();
             // A store without a service record ID counts as not configured (4009), checked before
             // general validation.
             if (string.IsNullOrWhiteSpace(storeInfo?.serviceRecordId))

@@ -147,9 +147,8 @@ namespace LibGacsClientService.Net
 
                 bool boolValue = false;
                 LogHelper.LogInfo(this.logger, $"Calling CtxSettings.GetBoolean with category={category}, key={key}");
-                // This read passes the literal 1u as its last argument, while the numeric and
-                // string reads pass SETTINGS_FROM_ALL.
-                int result = Settings.CtxSettings.GetBoolean((uint)EntryFrom.JS, category, key, ref boolValue, 1u);
+                // The boolean read takes its storage selector as a uint.
+                int result = Settings.CtxSettings.GetBoolean((uint)EntryFrom.JS, category, key, ref boolValue, (uint)Settings.CtxSettingsConst.SettingsFromStorage.SETTINGS_FROM_ALL);
                 LogHelper.LogInfo(this.logger, $"CtxSettings.GetBoolean returned result={result}, value={boolValue}");
 
                 // Zero is the native success code. Any other value is passed through unchanged as
@@ -416,7 +415,7 @@ namespace LibGacsClientService.Net
         }
 
         // User Override Methods - wrapping static methods in CtxSettings
-        public bool SetUserOverrideBool(IGacsClientHandleCLI handle, string category, string key, bool value, IGacsGetSettingOptionsCLI options, ref CtxUtils.CLI.ICtxErrorCLI error)
+        public bool SetUserOverrideBool(IGacsClientHandleCLI handle, string category, string key, bool value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             try
             {
@@ -429,7 +428,7 @@ namespace LibGacsClientService.Net
 
                 // A non-zero native code is kept as the error status, and no Reason context is
                 // attached on this path.
-                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret);
                 return false;
             }
             catch (Exception ex)
@@ -440,7 +439,7 @@ namespace LibGacsClientService.Net
             }
         }
 
-        public bool SetUserOverrideInt(IGacsClientHandleCLI handle, string category, string key, int value, IGacsGetSettingOptionsCLI options, ref CtxUtils.CLI.ICtxErrorCLI error)
+        public bool SetUserOverrideInt(IGacsClientHandleCLI handle, string category, string key, int value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             try
             {
@@ -448,7 +447,7 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret);
                 return false;
             }
             catch (Exception ex)
@@ -459,7 +458,7 @@ namespace LibGacsClientService.Net
             }
         }
 
-        public bool SetUserOverrideString(IGacsClientHandleCLI handle, string category, string key, string value, IGacsGetSettingOptionsCLI options, ref CtxUtils.CLI.ICtxErrorCLI error)
+        public bool SetUserOverrideString(IGacsClientHandleCLI handle, string category, string key, string value, IGacsGetSettingOptionsCLI options, ref ICtxErrorCLI error)
         {
             try
             {
@@ -467,7 +466,7 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret);
                 return false;
             }
             catch (Exception ex)
@@ -478,7 +477,7 @@ namespace LibGacsClientService.Net
             }
         }
 
-        public bool RemoveUserOverride(string category, string key, ref CtxUtils.CLI.ICtxErrorCLI error)
+        public bool RemoveUserOverride(string category, string key, ref ICtxErrorCLI error)
         {
             try
             {
@@ -488,7 +487,7 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret);
                 return false;
             }
             catch (Exception ex)
@@ -499,7 +498,7 @@ namespace LibGacsClientService.Net
             }
         }
 
-        public bool ClearAllUserOverrides(ref CtxUtils.CLI.ICtxErrorCLI error)
+        public bool ClearAllUserOverrides(ref ICtxErrorCLI error)
         {
             try
             {
@@ -508,7 +507,7 @@ namespace LibGacsClientService.Net
                 if (ret == 0)
                     return true;
 
-                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret != 0 ? ret : GacsClientServiceError.LegacySettingsError);
+                error = new CtxErrorCLI(GacsClientServiceError.ErrorDomainLegacy, ret);
                 return false;
             }
             catch (Exception ex)
@@ -553,18 +552,14 @@ namespace LibGacsClientService.Net
 
         public (int returnCode, string value) GetSubPath(uint category, string path, int index)
         {
-            string subPath = "";
-            // The out argument replaces the empty initial value, so subPath is whatever the native
-            // call supplies.
-            int result = Settings.CtxSettings.GetSubPath(category, path, index, out subPath);
+            int result = Settings.CtxSettings.GetSubPath(category, path, index, out string subPath);
             return (result, subPath);
         }
 
         public (int returnCode, string value) GetString(uint category, string path, string name, Settings.CtxSettingsConst.SettingsFromStorage settingsStorage = Settings.CtxSettingsConst.SettingsFromStorage.SETTINGS_FROM_ALL)
         {
-            string value = "";
             // Storage defaults to SETTINGS_FROM_ALL, the same source the typed string getter uses.
-            int result = Settings.CtxSettings.GetString(category, path, name, out value, settingsStorage);
+            int result = Settings.CtxSettings.GetString(category, path, name, out string value, settingsStorage);
             return (result, value);
         }
 

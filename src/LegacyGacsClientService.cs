@@ -285,12 +285,12 @@ namespace LibGacsClientService.Net
             throw new NotSupportedException("AsyncFetchDiscoveryDocument is not supported in legacy flow.");
         }
 
-        public void AsyncFetchPublicDocument(IGacsClientHandleCLI handle, CtxGacs.CLI.IGacsStoreCLI store, CtxGacs.CLI.GacsChannelCLI gacsChannel, Dictionary<string, string> httpHeaders, GacsFetchPublicDocumentCallbackCLI callback)
+        public void AsyncFetchPublicDocument(IGacsClientHandleCLI handle, IGacsStoreCLI store, GacsChannelCLI gacsChannel, Dictionary<string, string> httpHeaders, GacsFetchPublicDocumentCallbackCLI callback)
         {
             throw new NotSupportedException("AsyncFetchPublicDocument is not supported in legacy flow.");
         }
 
-        public void AsyncFinalizeConfigurationAndGetHandle(IGacsClientHandleCLI handle, CtxGacs.CLI.IGacsStoreCLI storeDetails, CtxGacs.CLI.IGacsUserCLI user, GacsConfigurationCallbackCLI callback)
+        public void AsyncFinalizeConfigurationAndGetHandle(IGacsClientHandleCLI handle, IGacsStoreCLI storeDetails, IGacsUserCLI user, GacsConfigurationCallbackCLI callback)
         {
             throw new NotSupportedException("AsyncFinalizeConfigurationAndGetHandle is not supported in legacy flow.");
         }
@@ -308,7 +308,7 @@ namespace LibGacsClientService.Net
             throw new NotSupportedException("AsyncAddConfigurationAndGetHandle is not supported in legacy flow.");
         }
 
-        public void AsyncAddHybridConfigurationFromJsonAndGetHandle(string jsonPayload, CtxGacs.CLI.IGacsUserCLI userDisambiguationId, CtxGacs.CLI.GacsChannelCLI gacsChannel, CtxGacs.CLI.GacsEnvironmentCLI gacsEnvironment, Dictionary<string, string> httpHeaders, GacsConfigurationCallbackCLI callback)
+        public void AsyncAddHybridConfigurationFromJsonAndGetHandle(string jsonPayload, IGacsUserCLI userDisambiguationId, GacsChannelCLI gacsChannel, GacsEnvironmentCLI gacsEnvironment, Dictionary<string, string> httpHeaders, GacsConfigurationCallbackCLI callback)
         {
             // This throws InvalidOperationException before the callback is ever invoked, so
             // callers waiting on the callback must also handle the synchronous exception.

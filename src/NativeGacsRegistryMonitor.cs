@@ -175,13 +175,12 @@ namespace LibGacsClientService.Net
                     _stopEvent?.Dispose();
                     _watcherStoppedEvent?.Dispose();
                 }
-                bool unwindFailed = !workerUnwound;
                 // The fields are nulled in both cases; on timeout the worker keeps its own
                 // captured references.
                 _monitoringIdentity = null;
                 _stopEvent = null;
                 _watcherStoppedEvent = null;
-                if (unwindFailed && _logger != null)
+                if (!workerUnwound && _logger != null)
                 {
                     LogHelper.LogError(_logger, "NativeGacsRegistryMonitor: worker did not stop within 5s; leaked its wait handles and identity rather than disposing them while it is still running.");
                 }
@@ -307,23 +306,7 @@ namespace LibGacsClientService.Net
                         {
                             string? currentValue = (string?)currentKey.GetValue(REGISTRY_VALUE_NAME);
 
-                            bool valueChanged = false;
-                            // These three branches equal a single inequality test because string
-                            // != handles null on either side.
-                            if (initialValue == null && currentValue != null)
-                            {
-                                valueChanged = true;
-                            }
-                            else if (initialValue != null && currentValue == null)
-                            {
-                                valueChanged = true;
-                            }
-                            else if (initialValue != currentValue)
-                            {
-                                valueChanged = true;
-                            }
-
-                            if (!valueChanged)
+                            if (initialValue == currentValue)
                             {
                                 // Writes that leave this value unchanged, such as to other values
                                 // under the key, are ignored without calling onChange.
