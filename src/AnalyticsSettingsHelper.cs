@@ -32,7 +32,7 @@ namespace LibGacsClientService.Net
         private const string ANALYTICS_REGKEY_CEIPPOLICYPATH = @"Policies\Obrotro\ICA Client\CEIP";
         private const string ANALYTICS_REGKEY_CWACEIPPATH = @"Obrotro\ICA Client\CEIP";
         private const string ANALYTICS_REGKEY_CWADAZZLEPATH = @"Obrotro\Dazzle";
-        private const string ANALYTICS_REGKEY_THIRDPARTYCOMPLAINCEPATH = @"Policies\Obrotro\ICA Client\Compliance\Disable3rdPartyData";
+        private const string ANALYTICS_REGKEY_THIRDPARTYCOMPLIANCEPATH = @"Policies\Obrotro\ICA Client\Compliance\Disable3rdPartyData";
 
         // Registry values
         private const string ANALYTICS_REGVALUE_DISABLECRASHREPORTING = "DisableCrashReporting";
@@ -108,29 +108,29 @@ namespace LibGacsClientService.Net
 
         private static bool IsSentryEnabled()
         {
-            object crashReportEnabled = null;
-            using (RegistryKey cwaDazzleGpoRoot = Registry.LocalMachine.OpenSubKey(REGISTRY_SOFTWARE_ROOT + ANALYTICS_REGKEY_CWADAZZLEPATH))
+            object crashReportingDisabled = null;
+            using (RegistryKey cwaDazzleMachineRoot = Registry.LocalMachine.OpenSubKey(REGISTRY_SOFTWARE_ROOT + ANALYTICS_REGKEY_CWADAZZLEPATH))
             {
-                if (cwaDazzleGpoRoot != null)
+                if (cwaDazzleMachineRoot != null)
                 {
                     // The machine-wide value wins; the per-user key is read only when the machine
                     // key or its value is missing.
-                    crashReportEnabled = cwaDazzleGpoRoot.GetValue(ANALYTICS_REGVALUE_DISABLECRASHREPORTING, crashReportEnabled);
+                    crashReportingDisabled = cwaDazzleMachineRoot.GetValue(ANALYTICS_REGVALUE_DISABLECRASHREPORTING, crashReportingDisabled);
                 }
 
-                if (crashReportEnabled == null)
+                if (crashReportingDisabled == null)
                 {
                     using (RegistryKey cwaDazzleLocation = Registry.CurrentUser.OpenSubKey(REGISTRY_SOFTWARE_ROOT + ANALYTICS_REGKEY_CWADAZZLEPATH))
                     {
                         if (cwaDazzleLocation != null)
                         {
-                            crashReportEnabled = cwaDazzleLocation.GetValue(ANALYTICS_REGVALUE_DISABLECRASHREPORTING, crashReportEnabled);
+                            crashReportingDisabled = cwaDazzleLocation.GetValue(ANALYTICS_REGVALUE_DISABLECRASHREPORTING, crashReportingDisabled);
                         }
                     }
                 }
             }
             // Crash report enabled by default
-            return Convert.ToBoolean(crashReportEnabled) == false;
+            return Convert.ToBoolean(crashReportingDisabled) == false;
         }
 
         private static bool IsThirdPartyDataSendEnabled(IGacsClientService gacsClientService = null)
@@ -155,7 +155,7 @@ namespace LibGacsClientService.Net
                 }
             }
 
-            using (RegistryKey lmPolicyPath = Registry.LocalMachine.OpenSubKey(REGISTRY_SOFTWARE_ROOT + ANALYTICS_REGKEY_THIRDPARTYCOMPLAINCEPATH))
+            using (RegistryKey lmPolicyPath = Registry.LocalMachine.OpenSubKey(REGISTRY_SOFTWARE_ROOT + ANALYTICS_REGKEY_THIRDPARTYCOMPLIANCEPATH))
             {
                 if (lmPolicyPath != null)
                 {

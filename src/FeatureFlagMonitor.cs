@@ -204,7 +204,7 @@ namespace LibGacsClientService.Net
                             break;
                         }
 
-                        bool keyRecreated = false;
+                        bool keyDeleted = false;
                         // The key handle is disposed at the end of each pass, including when it
                         // was deleted and must be reopened.
                         using (hklmKey)
@@ -230,7 +230,7 @@ namespace LibGacsClientService.Net
                                     break;
                                 }
 
-                                keyRecreated = true;
+                                keyDeleted = true;
                             }
                             else
                             {
@@ -260,7 +260,7 @@ namespace LibGacsClientService.Net
                                             $"FeatureFlagMonitor: RegNotifyChangeKeyValue re-arm failed (error {watchError}); exiting.");
                                         if (watchError == ERROR_KEY_DELETED)
                                         {
-                                            keyRecreated = true;
+                                            keyDeleted = true;
                                         }
 
                                         break;
@@ -275,13 +275,13 @@ namespace LibGacsClientService.Net
 
                         // Any exit other than key deletion, including stop and other watch errors,
                         // ends monitoring for good.
-                        if (stop || !keyRecreated)
+                        if (stop || !keyDeleted)
                         {
                             break;
                         }
 
-                        // keyRecreated: the key was deleted, so reconcile to its absence, then fall
-                        // through and reopen the key.
+                        // The key was deleted, so reconcile to its absence, then fall through and
+                        // reopen the key.
                         Reconcile(weakService, logger);
                     }
                 }

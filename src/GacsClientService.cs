@@ -343,14 +343,14 @@ namespace LibGacsClientService.Net
                     // `_storagePathLock` while calling into a backend would block
                     // `SwitchUserContext` callers for the duration of a native call.
                     var pathSnap = string.Empty;
-                    var storageSnap = false;
+                    var hasPathSnap = false;
                     lock (_storagePathLock)
                     {
-                        storageSnap = _hasStoragePath;
+                        hasPathSnap = _hasStoragePath;
                         pathSnap = _lastStoragePath;
                     }
 
-                    if (storageSnap)
+                    if (hasPathSnap)
                     {
                         try
                         {
@@ -384,14 +384,14 @@ namespace LibGacsClientService.Net
                 if (!newIsCommon)
                 {
                     var pathSnap = string.Empty;
-                    var storageSnap = false;
+                    var hasPathSnap = false;
                     lock (_storagePathLock)
                     {
-                        storageSnap = _hasStoragePath;
+                        hasPathSnap = _hasStoragePath;
                         pathSnap = _lastStoragePath;
                     }
 
-                    if (storageSnap)
+                    if (hasPathSnap)
                     {
                         try
                         {
